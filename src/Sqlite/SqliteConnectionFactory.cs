@@ -1,0 +1,52 @@
+/*
+ * Opens encrypted SQLite connections. Each Open call initializes the native SQLCipher bundle once
+ * per process, makes sure the database folder exists, opens the file with the configured key and
+ * enables foreign keys. The caller owns the returned connection and must dispose it.
+ */
+using Microsoft.Data.Sqlite;
+using SQLitePCL;
+
+namespace FortuneKit.Data.Sqlite;
+
+public sealed class SqliteConnectionFactory : ISqliteConnectionFactory
+{
+    private readonly SqliteDataOptions _options;
+    private static int _initialized;
+
+    public SqliteConnectionFactory(SqliteDataOptions options)
+    {
+        _options = options;
+    }
+
+    public SqliteConnection Open()
+    {
+        EnsureSqlCipherInitialized();
+
+        var directory = Path.GetDirectoryName(_options.DatabasePath)!;
+        Directory.CreateDirectory(directory);
+
+        var builder = new SqliteConnectionStringBuilder
+        {
+            DataSource = _options.DatabasePath,
+            Mode = SqliteOpenMode.ReadWriteCreate,
+            Password = _options.EncryptionKey
+        };
+
+        var connection = new SqliteConnection(builder.ToString());
+        connection.Open();
+        using var command = connection.CreateCommand();
+        // SQLite keeps this setting per connection, so every new connection has to set it again.
+        command.CommandText = "PRAGMA foreign_keys = ON;";
+        command.ExecuteNonQuery();
+        return connection;
+    }
+
+    private static void EnsureSqlCipherInitialized()
+    {
+        // Exchange returns the previous value, so only the first caller, on any thread, runs Init.
+        if (Interlocked.Exchange(ref _initialized, 1) == 0)
+        {
+            Batteries_V2.Init();
+        }
+    }
+}
