@@ -190,7 +190,7 @@ public sealed class SqliteCustomerRepository : ICustomerRepository
     {
         using var connection = _connectionFactory.Open();
         var keyword = query.Keyword ?? "";
-        var pattern = $"%{keyword}%";
+        var pattern = $"%{keyword.Replace("\\", "\\\\").Replace("%", "\\%").Replace("_", "\\_")}%";
         // For example, a limit of 0 becomes 1, a limit of 1000 becomes 500, and a negative offset
         // becomes 0.
         var limit = Math.Clamp(query.Limit, 1, 500);
@@ -198,7 +198,7 @@ public sealed class SqliteCustomerRepository : ICustomerRepository
 
         var rows = connection.Query<CustomerRow>("""
             SELECT * FROM customers
-            WHERE (@keyword = '' OR display_name LIKE @pattern OR kana LIKE @pattern OR memo LIKE @pattern)
+            WHERE (@keyword = '' OR display_name LIKE @pattern ESCAPE '\' OR kana LIKE @pattern ESCAPE '\' OR memo LIKE @pattern ESCAPE '\')
             ORDER BY updated_at DESC
             LIMIT @limit OFFSET @offset;
             """, new { keyword, pattern, limit, offset });

@@ -6,6 +6,7 @@
  * are stored as round-trip ISO text, so the first seven characters give the year and month used
  * for grouping.
  */
+using System.Globalization;
 using Dapper;
 using FortuneKit.Application.Practice;
 using FortuneKit.Data.Sqlite;
@@ -129,11 +130,12 @@ WHERE appointment_id = @AppointmentId;
     {
         using var connection = connectionFactory.Open();
         // An empty or null keyword or status turns that filter off; otherwise the keyword matches
-        // anywhere in name, theme or memo. Limit is clamped to 1–500, so 0 becomes 1 and 1000
+        // anywhere in name, theme or memo, with % and _ taken as plain text, and the status is
+        // normalized as it is when written. Limit is clamped to 1–500, so 0 becomes 1 and 1000
         // becomes 500, and a negative offset becomes 0.
         var rows = connection.Query<AppointmentRow>("""
 SELECT * FROM appointments
-WHERE (@keyword = '' OR customer_name LIKE @pattern OR theme LIKE @pattern OR memo LIKE @pattern)
+WHERE (@keyword = '' OR customer_name LIKE @pattern ESCAPE '\' OR theme LIKE @pattern ESCAPE '\' OR memo LIKE @pattern ESCAPE '\')
   AND (@status = '' OR status = @status)
 ORDER BY scheduled_at DESC
 LIMIT @limit OFFSET @offset;
@@ -141,8 +143,8 @@ LIMIT @limit OFFSET @offset;
             new
             {
                 keyword = query.Keyword ?? "",
-                pattern = $"%{query.Keyword}%",
-                status = query.Status ?? "",
+                pattern = $"%{query.Keyword?.Replace("\\", "\\\\").Replace("%", "\\%").Replace("_", "\\_")}%",
+                status = string.IsNullOrEmpty(query.Status) ? "" : NormalizeStatus(query.Status),
                 limit = Math.Clamp(query.Limit, 1, 500),
                 offset = Math.Max(query.Offset, 0)
             });
@@ -162,9 +164,9 @@ LIMIT @limit OFFSET @offset;
     public Task<RevenueSummaryDto> GetRevenueSummaryAsync(CancellationToken cancellationToken = default)
     {
         using var connection = connectionFactory.Open();
-        // The current month is taken in local time as "yyyy-MM", matching the first seven
-        // characters of stored times.
-        var thisMonth = DateTime.Now.ToString("yyyy-MM");
+        // The current month is taken in local time as "yyyy-MM" in the Gregorian calendar, matching
+        // the first seven characters of stored times.
+        var thisMonth = DateTime.Now.ToString("yyyy-MM", CultureInfo.InvariantCulture);
         var now = DateTimeOffset.Now.ToString("O");
 
         var monthCount = connection.ExecuteScalar<int>(

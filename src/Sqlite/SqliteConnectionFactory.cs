@@ -11,6 +11,7 @@ namespace FortuneKit.Data.Sqlite;
 public sealed class SqliteConnectionFactory : ISqliteConnectionFactory
 {
     private readonly SqliteDataOptions _options;
+    private static readonly Lock _initLock = new();
     private static int _initialized;
 
     public SqliteConnectionFactory(SqliteDataOptions options)
@@ -33,20 +34,34 @@ public sealed class SqliteConnectionFactory : ISqliteConnectionFactory
         };
 
         var connection = new SqliteConnection(builder.ToString());
-        connection.Open();
-        using var command = connection.CreateCommand();
-        // SQLite keeps this setting per connection, so every new connection has to set it again.
-        command.CommandText = "PRAGMA foreign_keys = ON;";
-        command.ExecuteNonQuery();
-        return connection;
+        try
+        {
+            connection.Open();
+            using var command = connection.CreateCommand();
+            // SQLite keeps this setting per connection, so every new connection has to set it again.
+            command.CommandText = "PRAGMA foreign_keys = ON;";
+            command.ExecuteNonQuery();
+            return connection;
+        }
+        catch
+        {
+            // The caller never receives a connection that failed to open, so it is released here.
+            connection.Dispose();
+            throw;
+        }
     }
 
     private static void EnsureSqlCipherInitialized()
     {
-        // Exchange returns the previous value, so only the first caller, on any thread, runs Init.
-        if (Interlocked.Exchange(ref _initialized, 1) == 0)
+        // Other threads wait until the first caller's Init has finished; a failed Init leaves the
+        // flag unset, so the next call tries again.
+        lock (_initLock)
         {
-            Batteries_V2.Init();
+            if (_initialized == 0)
+            {
+                Batteries_V2.Init();
+                _initialized = 1;
+            }
         }
     }
 }

@@ -2,6 +2,7 @@
  * Tests of the appointment and revenue jobs, each through IPracticeRepository over the real
  * encrypted factory.
  */
+using System.Globalization;
 using Dapper;
 using FortuneKit.Application.Practice;
 using FortuneKit.Data.Practice;
@@ -125,6 +126,10 @@ public sealed class SqlitePracticeRepositoryTests : IDisposable
         await Book("E", _now.AddDays(-1), fee: 3000);
         await Book("F", thisMonth.AddMonths(1), "完了", fee: 1000);
 
+        Assert.Equal(new RevenueSummaryDto(1, 5000, 3, 13000, 1), await _repository.GetRevenueSummaryAsync());
+
+        // A PC set to the Japanese calendar still finds this month; the change ends with this async method.
+        CultureInfo.CurrentCulture = new CultureInfo("ja-JP") { DateTimeFormat = { Calendar = new JapaneseCalendar() } };
         Assert.Equal(new RevenueSummaryDto(1, 5000, 3, 13000, 1), await _repository.GetRevenueSummaryAsync());
     }
 
