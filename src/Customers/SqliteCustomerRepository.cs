@@ -368,10 +368,10 @@ public sealed class SqliteCustomerRepository : ICustomerRepository
         var candidates = new List<(string Era, DateOnly Date)>();
         for (var i = 0; i < JapaneseEras.Length; i++)
         {
-            var (name, start, startYear) = JapaneseEras[i];
-            // StartYear is the Gregorian year before era year 1. For example, era year 5 gives
+            var (name, start, yearOffset) = JapaneseEras[i];
+            // YearOffset is the Gregorian year before era year 1. For example, era year 5 gives
             // 2023 with the first row and 1993 with the second.
-            var year = startYear + eraYear;
+            var year = yearOffset + eraYear;
             if (day > DateTime.DaysInMonth(year, month))
             {
                 continue;
@@ -456,7 +456,7 @@ public sealed class SqliteCustomerRepository : ICustomerRepository
     /// The rows must stay ordered newest era first, because ResolveLegacyEraBirthDate takes each
     /// era's end from the row before it and prefers the first match.
     /// </summary>
-    private static readonly (string Name, DateOnly Start, int StartYear)[] JapaneseEras =
+    private static readonly (string Name, DateOnly Start, int YearOffset)[] JapaneseEras =
     [
         ("令和", new DateOnly(2019, 5, 1), 2018),
         ("平成", new DateOnly(1989, 1, 8), 1988),
