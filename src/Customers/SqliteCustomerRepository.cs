@@ -7,6 +7,7 @@
  * classes turn that text back into DTOs. All work runs synchronously and is returned as
  * already-finished tasks.
  */
+using System.Data;
 using System.Globalization;
 using System.Text.RegularExpressions;
 using Dapper;
@@ -408,7 +409,7 @@ public sealed class SqliteCustomerRepository : ICustomerRepository
         return (resolved, notice);
     }
 
-    private static void RepairLegacyEraBirthDates(System.Data.IDbConnection connection)
+    private static void RepairLegacyEraBirthDates(IDbConnection connection)
     {
         // The GLOB picks every birth_date that is not four digits, dash, two digits, dash, two
         // digits, and so finds era-year values like "5-3-10". The rows are read into an array
@@ -443,7 +444,7 @@ public sealed class SqliteCustomerRepository : ICustomerRepository
     /// Adds a column only if the table lacks it, compared without regard to case, so it can run on
     /// every start.
     /// </summary>
-    private static void EnsureColumn(System.Data.IDbConnection connection, string table, string column, string definition)
+    private static void EnsureColumn(IDbConnection connection, string table, string column, string definition)
     {
         var columns = connection.Query<string>("SELECT name FROM pragma_table_info(@table);", new { table });
         if (!columns.Contains(column, StringComparer.OrdinalIgnoreCase))
