@@ -12,7 +12,7 @@ public sealed class SqliteConnectionFactory : ISqliteConnectionFactory
 {
     private readonly SqliteDataOptions _options;
     private static readonly Lock _initLock = new();
-    private static int _initialized;
+    private static bool _initialized;
 
     public SqliteConnectionFactory(SqliteDataOptions options)
     {
@@ -57,10 +57,10 @@ public sealed class SqliteConnectionFactory : ISqliteConnectionFactory
         // flag unset, so the next call tries again.
         lock (_initLock)
         {
-            if (_initialized == 0)
+            if (!_initialized)
             {
                 Batteries_V2.Init();
-                _initialized = 1;
+                _initialized = true;
             }
         }
     }
